@@ -25,18 +25,18 @@ namespace UpdateQuinCConfig
                         string backupFilePath =
                            args[0] + ".bak";
                         string filePath = args[0];
-                        XDocument xmlDoc1 = XDocument.Load(filePath);
-                        XDocument xmlDoc2 = XDocument.Load(backupFilePath);
+                        XDocument newDocument = XDocument.Load(filePath);
+                        XDocument backupDocument = XDocument.Load(backupFilePath);
 
-                        var assemblyBinding = xmlDoc1.Descendants(ns + "assemblyBinding").FirstOrDefault();
+                        var assemblyBinding = newDocument.Descendants(ns + "assemblyBinding").FirstOrDefault();
                         if (assemblyBinding != null)
                         {
-                            var runtimeElement = xmlDoc2.Descendants("runtime").FirstOrDefault();
+                            var runtimeElement = backupDocument.Descendants("runtime").FirstOrDefault();
                             if (runtimeElement != null)
                             {
                                 runtimeElement.Elements(ns + "assemblyBinding").Remove();
                                 runtimeElement.Add(assemblyBinding);
-                                xmlDoc2.Save(filePath);
+                                backupDocument.Save(filePath);
                                 messages.Add("Assembly binding node replaced successfully in " + args[0] + " file.");
                             }
                         }
@@ -58,51 +58,51 @@ namespace UpdateQuinCConfig
                         BackupFilesForDebugging(args[0]);
                         var emptyLinesInfo = FindEmptyLinesWithContext(args[0] + ".bak");
 
-                        XDocument xmlDoc1 = XDocument.Load(backupFilePath);
-                        XDocument xmlDoc2 = XDocument.Load(filePath);
+                        XDocument backupDocument = XDocument.Load(backupFilePath);
+                        XDocument newDocument = XDocument.Load(filePath);
 
-                        var appSettings1 = xmlDoc1.Descendants("appSettings").FirstOrDefault();
-                        var appSettings2 = xmlDoc2.Descendants("appSettings").FirstOrDefault();
+                        var backupAppSettings = backupDocument.Descendants("appSettings").FirstOrDefault();
+                        var newAppSettings = newDocument.Descendants("appSettings").FirstOrDefault();
 
-                        if (appSettings1 != null && appSettings2 != null)
+                        if (backupAppSettings != null && newAppSettings != null)
                         {
-                            RemoveDeletedAppSettings(appSettings1, appSettings2, messages);
-                            KeysToOverrideWithNewFile(appSettings1, appSettings2, messages);
-                            MergeAppSettings(appSettings1, appSettings2, messages);
-                            ModifyUpdatedKeysInNewFile(appSettings1, messages);
+                            RemoveDeletedAppSettings(backupAppSettings, newAppSettings, messages);
+                            KeysToOverrideWithNewFile(backupAppSettings, newAppSettings, messages);
+                            MergeAppSettings(backupAppSettings, newAppSettings, messages);
+                            ModifyUpdatedKeysInNewFile(backupAppSettings, messages);
                         }
 
-                        var client1 = xmlDoc1.Descendants("client").FirstOrDefault();
-                        var client2 = xmlDoc2.Descendants("client").FirstOrDefault();
+                        var backupClient = backupDocument.Descendants("client").FirstOrDefault();
+                        var newClient = newDocument.Descendants("client").FirstOrDefault();
 
-                        if (client1 != null && client2 != null)
+                        if (backupClient != null && newClient != null)
                         {
-                            MergeEndpoints(client1, client2, messages);
+                            MergeEndpoints(backupClient, newClient, messages);
                         }
 
                        
-                        if (appSettings2 != null && appSettings1 != null)
+                        if (newAppSettings != null && backupAppSettings != null)
                         {
-                            appSettings2.ReplaceWith(appSettings1);
+                            newAppSettings.ReplaceWith(backupAppSettings);
                         }
-                        else if (appSettings2 == null && appSettings1 != null)
+                        else if (newAppSettings == null && backupAppSettings != null)
                         {
-                            xmlDoc2.Root.Add(appSettings1);
+                            newDocument.Root.Add(backupAppSettings);
                         }
 
                     
-                        if (client2 != null && client1 != null)
+                        if (newClient != null && backupClient != null)
                         {
-                            client2.ReplaceWith(client1);
+                            newClient.ReplaceWith(backupClient);
                         }
-                        else if (client2 == null && client1 != null)
+                        else if (newClient == null && backupClient != null)
                         {
-                            xmlDoc2.Root.Add(client1);
+                            newDocument.Root.Add(backupClient);
                         }
 
-                        var updatedXmlString = ReinsertEmptyLines(xmlDoc2.ToString(),emptyLinesInfo, messages);
-                        xmlDoc2 = LoadXDocumentWithEmptyLines(updatedXmlString);
-                        xmlDoc2.Save(updatedFilePath);
+                        var updatedXmlString = ReinsertEmptyLines(newDocument.ToString(),emptyLinesInfo, messages);
+                        newDocument = LoadXDocumentWithEmptyLines(updatedXmlString);
+                        newDocument.Save(updatedFilePath);
                         var filename = Path.GetFileName(filePath);
                         File.Copy(updatedFilePath, filePath, true);
                     }
