@@ -103,7 +103,6 @@ namespace UpdateQuinCConfig
                         var updatedXmlString = ReinsertEmptyLines(newDocument.ToString(),emptyLinesInfo, messages);
                         newDocument = LoadXDocumentWithEmptyLines(updatedXmlString);
                         newDocument.Save(updatedFilePath);
-                        var filename = Path.GetFileName(filePath);
                         File.Copy(updatedFilePath, filePath, true);
                     }
                     else
@@ -148,12 +147,11 @@ namespace UpdateQuinCConfig
                         if (emptyLinesCount > 0)
                         {
                             // Capture information about the empty lines block
-                            string nextLine = lines[i];
                             emptyLinesInfo.Add(new EmptyLineInfo
                             {
                                 Before = previousLine,
                                 Count = emptyLinesCount,
-                                After = nextLine
+                                After = lines[i]
                             });
                             emptyLinesCount = 0;
                         }
@@ -347,11 +345,11 @@ namespace UpdateQuinCConfig
                     var logMessage = "AppSetting difference found Key: "+ key +" value in trunk : " + sourceKey.Attribute("value")?.Value + " value in bak file " + targetKey.Attribute("value")?.Value + ". Final value updating is " + targetKey.Attribute("value")?.Value +".";
                     if (key.ToLower() == "servicepacknumber")
                     {
-                        sourceAppSettingsLookup[key].SetAttributeValue("value", sourceKey.Attribute("value")?.Value);
+                        sourceKey.SetAttributeValue("value", sourceKey.Attribute("value")?.Value);
                     }
                     else
                     {
-                        sourceAppSettingsLookup[key].SetAttributeValue("value", targetKey.Attribute("value")?.Value);
+                        sourceKey.SetAttributeValue("value", targetKey.Attribute("value")?.Value);
                     }
 
                     messages.Add(logMessage);
