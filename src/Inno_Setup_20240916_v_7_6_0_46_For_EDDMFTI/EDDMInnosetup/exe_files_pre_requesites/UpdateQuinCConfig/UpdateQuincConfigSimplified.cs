@@ -273,10 +273,10 @@ namespace UpdateQuinCConfig
                 if (File.Exists(sourceFilePath))
                 {
                     // Combine the destination path with the file name
-                    string destFilePathencoded = Path.Combine(logFolder,Path.GetFileName(sourceFilePath));
+                    string destFilePath = Path.Combine(logFolder,Path.GetFileName(sourceFilePath));
 
                     // Copy the source file to the destination
-                    File.Copy(sourceFilePath, destFilePathencoded, true);
+                    File.Copy(sourceFilePath, destFilePath, true);
                 }
                 // Check if source backup file exists
                 if (File.Exists(sourceFilePath + ".bak"))
@@ -370,11 +370,11 @@ namespace UpdateQuinCConfig
             modifiedkeys.Add("LegacyS3", "true");
             foreach (var key in modifiedkeys.Keys)
             {
-                var keyToAdd = targetAppSettings.Elements("add").FirstOrDefault(e => e.Attribute("key").Value == key);
-                if (keyToAdd != null && keyToAdd.Attribute("value").Value != modifiedkeys[key])
+                var keyToUpdate = targetAppSettings.Elements("add").FirstOrDefault(e => e.Attribute("key").Value == key);
+                if (keyToUpdate != null && keyToUpdate.Attribute("value").Value != modifiedkeys[key])
                 {
-                    var logMessage = "AppSetting overriding Key: " + key + " value in trunk : " + keyToAdd.Attribute("value")?.Value + " value in private content " + modifiedkeys[key] + ".";
-                    keyToAdd.SetAttributeValue("value", modifiedkeys[key]);
+                    var logMessage = "AppSetting overriding Key: " + key + " value in trunk : " + keyToUpdate.Attribute("value")?.Value + " value in private content " + modifiedkeys[key] + ".";
+                    keyToUpdate.SetAttributeValue("value", modifiedkeys[key]);
                     messages.Add(logMessage);
                 }
             }
@@ -387,12 +387,12 @@ namespace UpdateQuinCConfig
             keys.Add("CloudUploadServiceUrl");
             foreach (string key in keys)
             {
-                var keyToAdd = finalAppSettings.Elements("add").FirstOrDefault(e => e.Attribute("key").Value.ToLower() == key.ToLower());
+                var keyToUpdate = finalAppSettings.Elements("add").FirstOrDefault(e => e.Attribute("key").Value.ToLower() == key.ToLower());
                 var keyWithNewValue = newAppSettings.Elements("add").FirstOrDefault(e => e.Attribute("key").Value.ToLower() == key.ToLower());
-                if (keyToAdd != null && keyWithNewValue != null)
+                if (keyToUpdate != null && keyWithNewValue != null)
                 {
-                    var logMessage = "AppSetting value considered from new file Key: " + key + " value in bak file : " + keyToAdd.Attribute("value")?.Value + " value in new  " + keyWithNewValue.Attribute("value").Value + ".";
-                    keyToAdd.SetAttributeValue("value", keyWithNewValue.Attribute("value").Value);
+                    var logMessage = "AppSetting value considered from new file Key: " + key + " value in bak file : " + keyToUpdate.Attribute("value")?.Value + " value in new  " + keyWithNewValue.Attribute("value").Value + ".";
+                    keyToUpdate.SetAttributeValue("value", keyWithNewValue.Attribute("value").Value);
                     messages.Add(logMessage);
                 }
             }
